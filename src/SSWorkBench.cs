@@ -190,15 +190,20 @@ namespace SSWorkBench
 
         /// <summary>
         /// An unquoted argument equal to an existing instance nick passes that object itself,
-        /// without type conversion. GetInstance overwrites the shared WorkInstance.
+        /// without type conversion. The shared WorkInstance is put back after the lookup.
         /// </summary>
         public object CreateParam(string arg, Type ParamType) {
             object argVal = null;
-            if (IsLiteral(arg))  
-                argVal = Convert.ChangeType(GetLiteral(arg), ParamType, System.Globalization.CultureInfo.InvariantCulture);
-            else
-                if (CInvoke.GetInstance(arg)) argVal = CInvoke.WorkInstance.m_instance; else
-                 argVal = Convert.ChangeType (arg, ParamType, System.Globalization.CultureInfo.InvariantCulture);
+            CInstance work = CInvoke.WorkInstance;
+            try {
+                if (IsLiteral(arg))  
+                    argVal = Convert.ChangeType(GetLiteral(arg), ParamType, System.Globalization.CultureInfo.InvariantCulture);
+                else
+                    if (CInvoke.GetInstance(arg)) argVal = CInvoke.WorkInstance.m_instance; else
+                     argVal = Convert.ChangeType (arg, ParamType, System.Globalization.CultureInfo.InvariantCulture);
+            } finally {
+                CInvoke.WorkInstance = work;
+            }
             return argVal;
         } // CreateParam()
 
