@@ -1,6 +1,6 @@
 namespace SSWorkBench.Tests
 {
-    // The class that the tests drive through CInvoke.
+    // The class that the tests and the README's example drive through CInvoke.
     public class Sample
     {
         public Sample() {}
