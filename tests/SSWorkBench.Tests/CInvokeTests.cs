@@ -48,11 +48,11 @@ namespace SSWorkBench.Tests
         [Fact]
         public void Invoke() {
             CInvoke.CreateType("t^a^" + m_type + "^x^2");
-            CInvoke.CreateType("t^b^" + m_type + "^x^3");
+            CInvoke.CreateType("t^b^" + m_type + "^x^10");
             Assert.Equal(TResult.ActionInvokedOk, Run(CInvoke.Invoke, "t^a^Add^x^2^3"));
             Assert.Equal(5, CInvoke.WorkInstance.Result);
             CInvoke.Invoke("t^a^Merge^x^b");
-            Assert.Equal(5, CInvoke.WorkInstance.Result);
+            Assert.Equal(12, CInvoke.WorkInstance.Result);
             // Greet(bool) cannot take "bob", so the call falls to Greet(string).
             CInvoke.Invoke("t^a^Greet^x^bob");
             Assert.Equal("hello bob", CInvoke.WorkInstance.Result);
