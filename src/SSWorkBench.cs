@@ -52,8 +52,8 @@ namespace SSWorkBench
                 }
                 m_assembly = assembly;
                 // GetType returns null for an unknown name, so the next line throws and the catch
-                // leaves m_instance null; CreateType still reports ActionCreatedType and stores
-                // the entry.
+                // leaves m_instance null; CreateType then reports ActionCreateTypeFail and stores
+                // nothing.
                 m_type = m_assembly.GetType(Typename);
                 m_methods = m_type.GetMethods();
                 m_constructors = m_type.GetConstructors();
@@ -87,6 +87,7 @@ namespace SSWorkBench
             Result = null;
             // Overloads are matched by name and argument count only, first match wins; a failed
             // conversion or call is logged and the next overload with the same name is tried.
+            // When none succeeds it throws.
             foreach (MethodInfo m in m_methods) {
                 try {
                     if (string.Compare(m.Name,MethodName,false,CultureInfo.InvariantCulture)==0) {
@@ -105,7 +106,7 @@ namespace SSWorkBench
                     Result = null;
                 }
             }
-            return Result;
+            throw new MissingMethodException(m_type.FullName, MethodName);
         } // Invoke()
 
         /// <summary>
@@ -323,8 +324,8 @@ namespace SSWorkBench
             WorkInstance = null;
             Console.WriteLine("find " + nick);
             if (ss_instances==null) {
-                // The table is fixed at 100 slots; CreateType stores at ssi_count++ without a
-                // bound check, so a 101st instance throws and is reported as ActionFail.
+                // The table is fixed at 100 slots; CreateType stores without a bound check, so a
+                // 101st instance throws, is reported as ActionFail and is not counted.
                 ss_instances = new CInstance[100];
                 for (int i = 0; i<100; i++) {
                     ss_instances[i]=null;
@@ -393,8 +394,12 @@ namespace SSWorkBench
                     // another assembly.
                     if (!GetInstance(Nick)) {
                         CInstance newinst = new CInstance(WorkAssembly.m_assembly,Nick, Type, Args);
-                        Result = TResult.ActionCreatedType;
-                        ss_instances[ssi_count++] = newinst;
+                        Result = TResult.ActionCreateTypeFail;
+                        if (newinst.m_instance!=null) {
+                            Result = TResult.ActionCreatedType;
+                            ss_instances[ssi_count] = newinst;
+                            ssi_count++;
+                        }
                     }
                 } 
             } catch (System.Exception) {
@@ -454,9 +459,8 @@ namespace SSWorkBench
          }
 
          /// <summary>
-         /// Format as SetProperty with the fourth field skipped. Reports ActionInvokedOk once the
-         /// instance is found, even when no method matched or the call failed; the return value
-         /// stays in WorkInstance.Result.
+         /// Format as SetProperty with the fourth field skipped. Reports ActionException when no
+         /// method matched or the call failed; the return value stays in WorkInstance.Result.
          /// </summary>
          public static int Invoke(string command) {
                 try {

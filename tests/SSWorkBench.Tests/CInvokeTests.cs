@@ -32,6 +32,15 @@ namespace SSWorkBench.Tests
             Assert.Equal(7, CInvoke.WorkInstance.Result);
             Assert.Equal(TResult.ActionAssemblyNotFound, Run(CInvoke.CreateType, "none^s2^" + m_type + "^x"));
             Assert.Equal(TResult.ActionTypeExists, Run(CInvoke.CreateType, "t^s^" + m_type + "^x"));
+            // A type that cannot be made takes no slot and leaves the nick free.
+            Assert.Equal(TResult.ActionCreateTypeFail, Run(CInvoke.CreateType, "t^u^No.Such^x"));
+            Assert.Equal(TResult.ActionCreateTypeFail, Run(CInvoke.CreateType, "t^u^" + m_type + "^x^abc"));
+            Assert.Equal(TResult.ActionCreatedType, Run(CInvoke.CreateType, "t^u^" + m_type + "^x"));
+            // The table holds 100; a 101st fails and later lookups still work.
+            for (int i = 2; i < 100; i++)
+                CInvoke.CreateType("t^n" + i + "^" + m_type + "^x");
+            Assert.Equal(TResult.ActionFail, Run(CInvoke.CreateType, "t^full^" + m_type + "^x"));
+            Assert.Equal(TResult.ActionInvokeFail, Run(CInvoke.GetProperty, "t^full^Value"));
         }
 
         [Fact]
@@ -60,6 +69,7 @@ namespace SSWorkBench.Tests
             Assert.Equal(6, CInvoke.WorkInstance.Result);
             CInvoke.Invoke("t^a^IsNull^x^null");
             Assert.Equal(true, CInvoke.WorkInstance.Result);
+            Assert.Equal(TResult.ActionException, Run(CInvoke.Invoke, "t^a^Nope^x"));
         }
 
         [Fact]
