@@ -297,7 +297,6 @@ namespace SSWorkBench
         /// attach.
         /// </summary>
         public static int SSBreakPoint(string param)  {
-            CInvoke ci = new CInvoke();
          Debugger.Break();
          return (int)TResult.ActionSuccess;
         }
