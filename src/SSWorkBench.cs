@@ -214,16 +214,16 @@ namespace SSWorkBench
             if (av.Length>0) {
                 // Values are built into an object[] first, then Array.Copy unboxes them into the
                 // typed element array; a mismatch throws and yields null.
-                Array avals = Array.CreateInstance(System.Type.GetType("System.Object"),av.Length);
+                Array avals = Array.CreateInstance(typeof(object),av.Length);
                 Type at = ParamInfo.ParameterType;
                 // GetElementType is null when the parameter is not an array, so CreateInstance
                 // throws out of this method.
-                Type Type = at.GetElementType();
-                asArray = Array.CreateInstance(Type,av.Length);
+                Type ElementType = at.GetElementType();
+                asArray = Array.CreateInstance(ElementType,av.Length);
                 try {
                     int i = 0;
                     foreach (string a in av) {
-                     avals.SetValue(CreateParam(a,Type),i++);
+                     avals.SetValue(CreateParam(a,ElementType),i++);
                     }
                     Array.Copy(avals,asArray,avals.Length);
                 } catch (System.Exception e) {
